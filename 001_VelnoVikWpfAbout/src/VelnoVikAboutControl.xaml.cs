@@ -155,6 +155,8 @@ public partial class VelnoVikAboutControl
         if (CopyrightText is null || VersionText is null) return;
 
         var year = DateTime.Now.Year;
+        var start = AboutContent.CopyrightYearStart;
+        var years = start < year ? $"{start}–{year}" : $"{year}";
         var name = AboutContent.CopyrightHolder;
 
         var nameLink = new Hyperlink(new Run(name))
@@ -175,7 +177,7 @@ public partial class VelnoVikAboutControl
 
         // Clearing first keeps repeated refreshes from stacking copies of the line.
         CopyrightText.Inlines.Clear();
-        CopyrightText.Inlines.Add(new Run($"© {year} "));
+        CopyrightText.Inlines.Add(new Run($"© {years} "));
         CopyrightText.Inlines.Add(nameLink);
 
         // A blank version shows nothing, and "1.5" shows "v1.5".
