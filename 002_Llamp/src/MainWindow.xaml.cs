@@ -240,11 +240,10 @@ public partial class MainWindow : Window
     }
 
     private void Volume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
-        => _player?.SetVolume(e.NewValue);
+        => _player.SetVolume(e.NewValue);
 
     private void Rate_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
-        if (RateText == null) return;   // fires once while the window is being built
         _player.SetRatePercent((int)e.NewValue);
         RateText.Text = $"Rate {e.NewValue:+0;-0;0}%";
         UpdateLeds();
