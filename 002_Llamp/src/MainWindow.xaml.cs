@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         if (paths.Count == 0) return;
         int first = _playlist.Count;
         foreach (var p in paths) _playlist.Add(new PlaylistEntry(p));
-        if (_player.State != NAudio.Wave.PlaybackState.Playing) PlayIndex(first);
+        if (_player.State != PlaybackState.Playing) PlayIndex(first);
     }
 
     private void OnHandoff(IReadOnlyList<string> lines)
@@ -214,10 +214,10 @@ public partial class MainWindow : Window
     {
         switch (_player.State)
         {
-            case NAudio.Wave.PlaybackState.Playing:
+            case PlaybackState.Playing:
                 _player.Pause();
                 break;
-            case NAudio.Wave.PlaybackState.Paused:
+            case PlaybackState.Paused:
                 _player.Play();
                 break;
             default:
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
         var position = _player.Position;
         if (!_seeking) PositionSlider.Value = Math.Min(position.TotalSeconds, PositionSlider.Maximum);
         PositionText.Text = $"{Clock(position)} / {Clock(total)}";
-        PlayButton.Content = _player.State == NAudio.Wave.PlaybackState.Playing ? "Pause" : "Play";
+        PlayButton.Content = _player.State == PlaybackState.Playing ? "Pause" : "Play";
     }
 
     /// <summary>15 segments of 3 dB each: green up to -15 dB, orange to -6 dB, red near full scale.</summary>

@@ -15,12 +15,12 @@ public class PlayerTests
         player.Load(path);
         player.SetRatePercent(5);
         player.Play();
-        Assert.Equal(NAudio.Wave.PlaybackState.Playing, player.State);
+        Assert.Equal(PlaybackState.Playing, player.State);
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (Volatile.Read(ref ended) == 0 && DateTime.UtcNow < deadline) Thread.Sleep(20);
         Thread.Sleep(300);
         Assert.Equal(1, ended);
-        Assert.Equal(NAudio.Wave.PlaybackState.Stopped, player.State);
+        Assert.Equal(PlaybackState.Stopped, player.State);
     }
 
     [Fact]
