@@ -117,8 +117,7 @@ public partial class MainWindow : Window
         _reproClock = Stopwatch.StartNew();
         try
         {
-            _playlist.Add(new PlaylistEntry(path));
-            PlayIndex(0, rethrow: true);
+            PlayIndex(AddToPlaylist(new[] { path }), rethrow: true);
         }
         catch (Exception ex)
         {
@@ -146,19 +145,23 @@ public partial class MainWindow : Window
 
     // ----- playlist and playback -----
 
-    private void OpenPaths(IReadOnlyList<string> paths)
+    /// <summary>Appends the paths; returns the index of the first.</summary>
+    private int AddToPlaylist(IReadOnlyList<string> paths)
     {
-        if (paths.Count == 0) return;
         int first = _playlist.Count;
         foreach (var p in paths) _playlist.Add(new PlaylistEntry(p));
-        PlayIndex(first);
+        return first;
+    }
+
+    private void OpenPaths(IReadOnlyList<string> paths)
+    {
+        if (paths.Count > 0) PlayIndex(AddToPlaylist(paths));
     }
 
     private void EnqueuePaths(IReadOnlyList<string> paths)
     {
         if (paths.Count == 0) return;
-        int first = _playlist.Count;
-        foreach (var p in paths) _playlist.Add(new PlaylistEntry(p));
+        int first = AddToPlaylist(paths);
         if (_player.State != PlaybackState.Playing) PlayIndex(first);
     }
 
