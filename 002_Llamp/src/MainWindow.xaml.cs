@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         _heartbeatTimer.Tick += (_, _) => Heartbeat();
         _meterTimer.Start();
         _heartbeatTimer.Start();
-        UpdateLeds();
+        UpdatePitchLed();
         Closed += OnClosed;
     }
 
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
     {
         _player.SetRatePercent((int)e.NewValue);
         RateText.Text = $"Rate {e.NewValue:+0;-0;0}%";
-        UpdateLeds();
+        UpdatePitchLed();
     }
 
     private void EqDefaults_Click(object sender, RoutedEventArgs e)
@@ -289,11 +289,10 @@ public partial class MainWindow : Window
         panel.Invalidate();
     }
 
-    private void UpdateLeds()
+    private void UpdatePitchLed()
     {
         var skin = SkinManager.Current;
         PitchLed.Fill = RateSlider.Value != 0 ? skin.PitchLedOnBrush : skin.PitchLedOffBrush;
-        LimLed.Fill = skin.LimOffBrush;
     }
 
     private void ShowPeak(string path, float peak, bool done)
@@ -337,7 +336,7 @@ public partial class MainWindow : Window
             if (SkinChooser.SelectedItem is not string name || !SkinManager.ApplyByName(name)) return;
             _state.SkinName = name;
             AppStateStore.Save(_state);
-            UpdateLeds();
+            UpdatePitchLed();
         };
     }
 

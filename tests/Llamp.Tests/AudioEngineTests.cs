@@ -79,7 +79,7 @@ public class AudioEngineTests
     [Fact]
     public void Equalizer_FlatPassesUnchanged_BoostRaisesBand_HighBandsLeftOutBelowNyquist()
     {
-        Func<long, float> tone = f => TestFiles.Sine((int)f, 1000, 44100, 0.25f);
+        Func<long, float> tone = f => TestFiles.Sine(f, 1000, 44100, 0.25f);
         var plain = ReadAll(new SignalSource(44100, 2, tone), 44100);
         var flat = new EqualizerSampleProvider(new SignalSource(44100, 2, tone));
         flat.SetBandGain(3, 6);
@@ -91,7 +91,7 @@ public class AudioEngineTests
         Assert.True(Rms(ReadAll(boosted, 44100)) > 3 * Rms(plain));
 
         // At 8 kHz the 4, 8 and 16 kHz bands lie at or above Nyquist and are left out: boosting them changes nothing.
-        Func<long, float> lowTone = f => TestFiles.Sine((int)f, 3000, 8000, 0.5f);
+        Func<long, float> lowTone = f => TestFiles.Sine(f, 3000, 8000, 0.5f);
         var low = new EqualizerSampleProvider(new SignalSource(8000, 1, lowTone));
         for (int b = 7; b < 10; b++) low.SetBandGain(b, 12);
         Assert.Equal(ReadAll(new SignalSource(8000, 1, lowTone), 8000), ReadAll(low, 8000));

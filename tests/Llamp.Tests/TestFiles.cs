@@ -27,7 +27,7 @@ internal static class TestFiles
         return path;
     }
 
-    public static float Sine(int frame, double hz, int rate, float amplitude)
+    public static float Sine(long frame, double hz, int rate, float amplitude)
         => amplitude * (float)Math.Sin(2 * Math.PI * hz * frame / rate);
 }
 

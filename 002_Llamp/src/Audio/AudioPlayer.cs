@@ -99,7 +99,7 @@ public sealed class AudioPlayer : IDisposable
     public void SetRatePercent(int percent)
     {
         _ratePercent = percent;
-        if (_varispeed != null) _varispeed.Rate = 1.0 + percent / 100.0;
+        if (_varispeed != null) _varispeed.Rate = Rate;
     }
 
     /// <summary>Volume from the slider's travel (0..1), through the taper.</summary>
@@ -116,6 +116,9 @@ public sealed class AudioPlayer : IDisposable
         _eq?.SetBandGain(band, db);
     }
 
+    /// <summary>Source frames per output frame for the varispeed.</summary>
+    private double Rate => 1.0 + _ratePercent / 100.0;
+
     private void BuildChain()
     {
         var source = _reader!.ToSampleProvider();
@@ -124,7 +127,7 @@ public sealed class AudioPlayer : IDisposable
         for (int b = 0; b < _bandGains.Length; b++) _eq.SetBandGain(b, _bandGains[b]);
         // 50 ms windows: the meter timer polls at about that pace.
         Meter = new RmsPeakMeter(_eq, Math.Max(1, format.SampleRate * format.Channels / 20));
-        _varispeed = new VarispeedSampleProvider(Meter) { Rate = 1.0 + _ratePercent / 100.0 };
+        _varispeed = new VarispeedSampleProvider(Meter) { Rate = Rate };
         _volume = new VolumeSampleProvider(_varispeed) { Volume = _gain };
         Limiter = new LimiterSampleProvider(_volume);
         Underruns = new UnderrunMonitorSampleProvider(new SpectrumTapSampleProvider(Limiter, Spectrum));
