@@ -355,9 +355,6 @@ public sealed class InstanceCoordinator : IDisposable
         try
         {
             var v = GroupView();
-            // The session is written first, so a reader polling mid-write can see a new session
-            // with some old targets.
-            v.Write(0, session);
             v.Write(4, anchorSlot);
             v.Write(8, groupMask);
             // targetsBySlot must have at least four entries; a shorter array throws, and the catch
@@ -367,6 +364,9 @@ public sealed class InstanceCoordinator : IDisposable
                 v.Write(12 + i * 8, targetsBySlot[i].left);
                 v.Write(16 + i * 8, targetsBySlot[i].top);
             }
+            // The session goes last, so a reader polling mid-write never sees a new session
+            // with the previous gesture's targets.
+            v.Write(0, session);
         }
         catch { }
     }
