@@ -661,7 +661,7 @@ public partial class App : Application
         // Each read covers buf.Length / 2 stereo frames. At 44100 Hz that is ceil(3 * 44100 / 512)
         // = 259 reads, about 3 s.
         int totalReads = (int)Math.Ceiling(3.0 * rate / (buf.Length / 2)); // about 3 s of audio at 1024 floats/read
-        bool engagedOnBurst = false, releasedAfterSilence = true;
+        bool engagedOnBurst = false, engagedAfterSilence = true;
         for (int i = 0; i < totalReads; i++)
         {
             lim.Read(buf, 0, buf.Length);
@@ -669,13 +669,12 @@ public partial class App : Application
             // The first read holds the whole 64-frame burst.
             bool e = lim.TakeEngaged();
             if (i == 0) engagedOnBurst = e;
-            // After the loop this holds the engaged flag of the final read only. Despite its name,
-            // true here means the limiter is still engaged, and the check treats that as a
-            // failure.
-            releasedAfterSilence = e; // engaged state of the most recent read
+            // After the loop this holds the engaged flag of the final read only; true means the
+            // limiter is still engaged, and the check treats that as a failure.
+            engagedAfterSilence = e; // engaged state of the most recent read
         }
-        return (engagedOnBurst && !releasedAfterSilence,
-                $"engagedOnBurst={engagedOnBurst} engagedAfter3s={releasedAfterSilence}");
+        return (engagedOnBurst && !engagedAfterSilence,
+                $"engagedOnBurst={engagedOnBurst} engagedAfter3s={engagedAfterSilence}");
     }
 
     /// <summary>

@@ -188,19 +188,19 @@ public sealed class SpectrumAnalyzer : IDisposable
         }
 
         FastFourierTransform.FFT(true, FftSizeLog2, _fft);
-        var sumSq = 0.0;
+        var sumMag = 0.0;
         for (var i = 0; i < BinCount; i++)
         {
             var re = _fft[i].X;
             var im = _fft[i].Y;
             var m = MathF.Sqrt((re * re) + (im * im));
             _back[i] = m;
-            // Adds plain magnitudes, not squares, despite the name; the level is a mean magnitude.
-            sumSq += m;
+            // The level is a mean magnitude, not a mean square.
+            sumMag += m;
         }
 
         Publish();
-        var overall = (float)(sumSq / BinCount);
+        var overall = (float)(sumMag / BinCount);
         var prev = _overall;
         // Rising levels are taken at once; falling ones move 15% toward the new value per frame,
         // e.g. 1.0 then 0 gives 0.85, 0.72, 0.61.
