@@ -162,10 +162,10 @@ public static class SpectrumSelfTest
                     silenceOk ? "" : $"overall={silent:0.000000}, expected < 0.001"));
                 checks.Add(new Check(
                     "Test tone detected at the correct frequency",
-                    toneOk && toneOk,
-                    (toneOk && toneOk)
+                    toneOk,
+                    toneOk
                         ? ""
-                        : $"peak bin={peakBin} (expected {100} +/-1), peak magnitude={peakMag:0.0000} (expected > 0.05)"));
+                        : $"peak bin={peakBin} (expected 100 +/-1), peak magnitude={peakMag:0.0000} (expected > 0.05)"));
                 checks.Add(new Check(
                     "Spectrum decays to zero when audio stops",
                     decayOk,
