@@ -32,8 +32,8 @@ public partial class VisualizerWindow : Window
     /// Both buffers hold 512 bins; the pump copies one magnitude per byte, so they must stay the
     /// same length.
     /// </summary>
-    private readonly float[] _mags = new float[512];
-    private readonly byte[] _bytes = new byte[512];
+    private readonly float[] _mags = new float[SpectrumAnalyzer.BinCount];
+    private readonly byte[] _bytes = new byte[SpectrumAnalyzer.BinCount];
 
     private bool _pageReady;
     private bool _closed;
@@ -177,8 +177,7 @@ public partial class VisualizerWindow : Window
         for (int i = 0; i < _bytes.Length; i++)
         {
             // The square root lifts quiet bins. For example, a magnitude of 0.25 gives 0.5 × 120 =
-            // 60, and anything at or above about 0.0045 squared... more precisely, any magnitude
-            // of (255/120)² ≈ 4.5 or more saturates at 255.
+            // 60, and any magnitude of (255/120)² ≈ 4.5 or more saturates at 255.
             float v = MathF.Sqrt(_mags[i]) * MagScale;
             // The clamp order keeps NaN at 0, because NaN fails both comparisons and the cast
             // would otherwise be undefined.
