@@ -183,7 +183,7 @@ public partial class App : Application
                 // player, not switch/load there — a raw path switches (single-open).
                 IReadOnlyList<string> outbound = explicitOpen
                     ? paths
-                    : new[] { "LLAMP-ENQUEUE" }.Concat(paths).ToArray();
+                    : new[] { InstanceCoordinator.EnqueueSentinel }.Concat(paths).ToArray();
                 // If the handoff fails, startup falls through and this process claims a slot of
                 // its own instead of exiting.
                 if (InstanceCoordinator.SendHandoff(target, outbound))

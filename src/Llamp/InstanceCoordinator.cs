@@ -513,12 +513,11 @@ public sealed class InstanceCoordinator : IDisposable
         {
             if (s == mySlot) continue;
             if (!IsSlotOccupied(s)) continue;
-            // Copies into locals per iteration so each task sends to its own slot.
+            // Copies the slot into a local per iteration so each task sends to its own slot.
             int slot = s;
-            string msg = message;
             // Each send runs on the thread pool, so a slow peer's 2-second connect timeout does
             // not block the caller or other sends.
-            _ = Task.Run(() => SendHandoff(slot, new[] { msg }));
+            _ = Task.Run(() => SendHandoff(slot, new[] { message }));
         }
     }
 
